@@ -136,7 +136,8 @@ namespace TalveTix.Tests
         public void EarlierInstall_IsRemovedBeforeInstalling()
         {
             // Under Mono the Program Files (x86) check looks at " (x86)\<InstallFolder>" in the
-            // working folder, and MONO_IOMAP leaves the backslashes of a relative path as they are.
+            // working folder; MONO_IOMAP leaves the backslashes of a relative path as they are, so the
+            // folder is named with them.
             Directory.CreateDirectory(Path.Combine(work, " (x86)\\WelnoRo\\PrinterDriver\\PCL"));
             Start("[CustomSelect]\n", Mdl);
             WaitForFinished();
