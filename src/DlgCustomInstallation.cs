@@ -309,6 +309,7 @@ namespace TalveTix
                     MessageBox.Show(pExe_1.StartInfo.FileName, ee.Message);
                 }
             }
+            pExe_1.Dispose();
         }
 
         /// <summary>
@@ -376,6 +377,7 @@ namespace TalveTix
                     }
                 }
             }
+            pExe_1.Dispose();
         }
 
         private string GetPrinterPort(string PrinterName)
@@ -525,6 +527,7 @@ namespace TalveTix
                     }
                 }
             }
+            pPrinting_Remove.Dispose();
         }
 
         private void SetUILanguage()
@@ -619,6 +622,7 @@ namespace TalveTix
                     }
                 }
             }
+            AP_USBPRTS.Dispose();
 
             // The worker starts only when CustomSelect.ini exists. Otherwise no progress is shown
             // and RunWorkerCompleted never opens the finish dialog.
