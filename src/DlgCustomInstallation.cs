@@ -418,7 +418,7 @@ namespace TalveTix
         private void InstallPrinters(string inipath)
         {
             string sTempFilePath;
-            Process pPrinting_Remove = new Process();
+            Process pPrinterSetup = new Process();
 
             sTempFilePath = Environment.GetEnvironmentVariable("windir") + @"\Temp\WelnoroTemp\";
             string sPath_X32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\WelnoRo\PrinterDriver";
@@ -427,11 +427,11 @@ namespace TalveTix
 
             int iPrinterCount;
             int i;
-            StringBuilder szPrinterModel = new StringBuilder(500);
-            StringBuilder szuninst = new StringBuilder(500);
+            StringBuilder szInstallFolder = new StringBuilder(500);
+            StringBuilder szInstaller = new StringBuilder(500);
             StringBuilder szPrinterSelect = new StringBuilder(500);
-            StringBuilder szuninst_1 = new StringBuilder(500);
-            StringBuilder szListValue = new StringBuilder(500);
+            StringBuilder szUninst = new StringBuilder(500);
+            StringBuilder szPrinterName = new StringBuilder(500);
 
             sIniSectionModel = "DriverSelect";
             sIniKeyModel = "Model";
@@ -449,85 +449,85 @@ namespace TalveTix
                 {
                     // This value is the printer name later passed to GetPrinterPort to find the
                     // port the driver created.
-                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString(), "", szListValue, 500, sFilePath);
-                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString() + "InstallFolder", "", szPrinterModel, 500, sFilePath);
-                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString() + "Installer", "", szuninst, 500, sFilePath);
-                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString() + "UnInstall", "", szuninst_1, 500, sFilePath);
+                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString(), "", szPrinterName, 500, sFilePath);
+                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString() + "InstallFolder", "", szInstallFolder, 500, sFilePath);
+                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString() + "Installer", "", szInstaller, 500, sFilePath);
+                    GetPrivateProfileString("Printer" + sIniValueModel.ToString(), szPrinterSelect.ToString() + "UnInstall", "", szUninst, 500, sFilePath);
                     // A printer without an InstallFolder entry is neither removed nor installed.
-                    if (szPrinterModel.ToString() != "")
+                    if (szInstallFolder.ToString() != "")
                     {
                         sPath_X32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)
-                                        + szPrinterModel.ToString();
+                                        + szInstallFolder.ToString();
                         sPath_X64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)
-                                        + " (x86)" + szPrinterModel.ToString();
+                                        + " (x86)" + szInstallFolder.ToString();
 
                         // Removal and install both run the same Installer executable and differ
                         // only in their arguments.
-                        pPrinting_Remove.StartInfo.FileName = sTempFilePath + szuninst;
+                        pPrinterSetup.StartInfo.FileName = sTempFilePath + szInstaller;
                         if (Directory.Exists(sPath_X32) || Directory.Exists(sPath_X64))
                         {
-                            pPrinting_Remove.StartInfo.Arguments = "-s /removeonly -f1\"" + sTempFilePath + szuninst_1 + "\""
-                                                                    + " -f2\"" + System.IO.Path.GetTempPath() + szuninst_1 + ".log\"";
+                            pPrinterSetup.StartInfo.Arguments = "-s /removeonly -f1\"" + sTempFilePath + szUninst + "\""
+                                                                    + " -f2\"" + System.IO.Path.GetTempPath() + szUninst + ".log\"";
                             try
                             {
-                                pPrinting_Remove.Start();
-                                pPrinting_Remove.WaitForExit();
+                                pPrinterSetup.Start();
+                                pPrinterSetup.WaitForExit();
                                 backgroundWorker_InstallProgress.ReportProgress(65);
                             }
                             catch (Exception ee)
                             {
 
-                                MessageBox.Show(pPrinting_Remove.StartInfo.FileName, ee.Message);
+                                MessageBox.Show(pPrinterSetup.StartInfo.FileName, ee.Message);
                             }
                         }
                         try
                         {
-                            pPrinting_Remove.StartInfo.FileName = sTempFilePath + szuninst;
+                            pPrinterSetup.StartInfo.FileName = sTempFilePath + szInstaller;
                             switch (sPortType)
                             {
                                 case "Driver":
                                     if(sPortName.ToString() == "")
                                     {
-                                        pPrinting_Remove.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szuninst + ".log\""
+                                        pPrinterSetup.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szInstaller + ".log\""
                                                                         + " /z" + "\"" + "Driver" + "\"";
                                     }
                                     else
                                     {
-                                        pPrinting_Remove.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szuninst + ".log\""
+                                        pPrinterSetup.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szInstaller + ".log\""
                                                                         + " /z" + "\"" + "port:" + StripQuotes(sPortName) + "\"";
                                     }
                                     break;
                                 // File installs pass no /z switch, so no port is given to the
                                 // installer.
                                 case "File":
-                                    pPrinting_Remove.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szuninst + ".log\"";
+                                    pPrinterSetup.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szInstaller + ".log\"";
                                     break;
                                 case "Network":
-                                    pPrinting_Remove.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szuninst + ".log\""
+                                    pPrinterSetup.StartInfo.Arguments = "-s -f2\"" + System.IO.Path.GetTempPath() + szInstaller + ".log\""
                                                                         + " /z" + "\"" + "port:" + StripQuotes(sPortName) + "\"";
                                     break;
                                 default:
                                     break;
                             }
-                            pPrinting_Remove.Start();
-                            pPrinting_Remove.WaitForExit();
+                            pPrinterSetup.Start();
+                            pPrinterSetup.WaitForExit();
                             // When no port was configured, the first printer is installed with
                             // /z"Driver". Its port is then read back from the spooler into
                             // sPortName, so later selections in this loop take the "port:" branch
                             // with that port.
                             if(sPortType == "Driver" && sPortName.ToString() == "")
                             {
-                                sPortName.Append(GetPrinterPort(szListValue.ToString()));
+                                sPortName.Append(GetPrinterPort(szPrinterName.ToString()));
                             }
                         }
                         catch (Exception ee)
                         {
-                            MessageBox.Show(pPrinting_Remove.StartInfo.FileName, ee.Message);
+                            MessageBox.Show(pPrinterSetup.StartInfo.FileName, ee.Message);
                         }
                     }
                 }
             }
-            pPrinting_Remove.Dispose();
+            pPrinterSetup.Dispose();
         }
 
         private void SetUILanguage()
