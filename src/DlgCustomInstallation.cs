@@ -214,8 +214,8 @@ namespace TalveTix
 
         private void InstallScanner()
         {
-            StringBuilder szValue_Inst = new StringBuilder(500);
-            StringBuilder szValue_Name = new StringBuilder(500);
+            StringBuilder szValue_Scanner = new StringBuilder(500);
+            StringBuilder szValue_Folder = new StringBuilder(500);
             StringBuilder szValue_Setup = new StringBuilder(500);
             string IniSection;
             string IniKey;
@@ -228,18 +228,18 @@ namespace TalveTix
 
             IniSection = "CustomSelect";
             IniKey = "ScannerDriver";
-            GetPrivateProfileString(IniSection, IniKey, "", szValue_Inst, 500, this.sIniFilePath);
+            GetPrivateProfileString(IniSection, IniKey, "", szValue_Scanner, 500, this.sIniFilePath);
 
             // An empty ScannerDriver selection skips all scanner work.
-            if (szValue_Inst.ToString() != "")
+            if (szValue_Scanner.ToString() != "")
             {
                 if (sPortType == "Network")
                 {
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "InstallFolderNetwork", "", szValue_Name, 500, sFilePath);
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "InstallerNetwork", "", szValue_Setup, 500, sFilePath);
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "UninstallNetwork", "", szValue_Uninst, 500, sFilePath);
-                    string sPath_X32 = Environment.GetEnvironmentVariable("windir") + szValue_Name.ToString();
-                    string sPath_X64 = Environment.GetEnvironmentVariable("windir") + szValue_Name.ToString();
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "InstallFolderNetwork", "", szValue_Folder, 500, sFilePath);
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "InstallerNetwork", "", szValue_Setup, 500, sFilePath);
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "UninstallNetwork", "", szValue_Uninst, 500, sFilePath);
+                    string sPath_X32 = Environment.GetEnvironmentVariable("windir") + szValue_Folder.ToString();
+                    string sPath_X64 = Environment.GetEnvironmentVariable("windir") + szValue_Folder.ToString();
 
                     // Any existing install folder triggers a removal first, so the following
                     // install does not find a previous copy.
@@ -272,11 +272,11 @@ namespace TalveTix
                 }
                 else
                 {
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "InstallFolder", "", szValue_Name, 500, sFilePath);
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "Installer", "", szValue_Setup, 500, sFilePath);
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "Uninstall", "", szValue_Uninst, 500, sFilePath);
-                    string sPath_X32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + szValue_Name.ToString();
-                    string sPath_X64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + szValue_Name.ToString();
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "InstallFolder", "", szValue_Folder, 500, sFilePath);
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "Installer", "", szValue_Setup, 500, sFilePath);
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "Uninstall", "", szValue_Uninst, 500, sFilePath);
+                    string sPath_X32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + szValue_Folder.ToString();
+                    string sPath_X64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + szValue_Folder.ToString();
 
                     // Both Program Files and its " (x86)" variant are checked, so a previous
                     // install in either folder is found.
@@ -318,8 +318,8 @@ namespace TalveTix
         /// </summary>
         private void InstallWIANetworkScanner()
         {
-            StringBuilder szValue_Inst = new StringBuilder(500);
-            StringBuilder szValue_Name = new StringBuilder(500);
+            StringBuilder szValue_Scanner = new StringBuilder(500);
+            StringBuilder szValue_Folder = new StringBuilder(500);
             StringBuilder szValue_Setup = new StringBuilder(500);
             string IniSection;
             string IniKey;
@@ -332,19 +332,19 @@ namespace TalveTix
 
             IniSection = "CustomSelect";
             IniKey = "ScannerDriver";
-            GetPrivateProfileString(IniSection, IniKey, "", szValue_Inst, 500, this.sIniFilePath);
+            GetPrivateProfileString(IniSection, IniKey, "", szValue_Scanner, 500, this.sIniFilePath);
 
-            if (szValue_Inst.ToString() != "")
+            if (szValue_Scanner.ToString() != "")
             {
                 // The WIA scanner is installed only for network connections. USB and file installs
                 // do nothing here.
                 if (sPortType == "Network")
                 {
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "InstallFolderWIANetwork", "", szValue_Name, 500, sFilePath);
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "InstallerWIANetwork", "", szValue_Setup, 500, sFilePath);
-                    GetPrivateProfileString("Scanner" + szValue_Inst.ToString(), "UninstallWIANetwork", "", szValue_Uninst, 500, sFilePath);
-                    string sPath_X32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + szValue_Name.ToString();
-                    string sPath_X64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + szValue_Name.ToString();
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "InstallFolderWIANetwork", "", szValue_Folder, 500, sFilePath);
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "InstallerWIANetwork", "", szValue_Setup, 500, sFilePath);
+                    GetPrivateProfileString("Scanner" + szValue_Scanner.ToString(), "UninstallWIANetwork", "", szValue_Uninst, 500, sFilePath);
+                    string sPath_X32 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + szValue_Folder.ToString();
+                    string sPath_X64 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + " (x86)" + szValue_Folder.ToString();
 
                     if (Directory.Exists(sPath_X32) || Directory.Exists(sPath_X64))
                     {
