@@ -388,7 +388,7 @@ namespace TalveTix
             string stringOut = "";
             bool success;
             // Do first with null and 0 to get the actual size of memory structure required.
-            success = GetPrinterW(hPrinter, 2, (IntPtr)0, 0, out dwNeeded);
+            success = GetPrinterW(hPrinter, 2, IntPtr.Zero, 0, out dwNeeded);
             // A zero size (for example, no printer of that name) skips the read and returns an
             // empty string.
             if (dwNeeded > 0)
@@ -399,9 +399,8 @@ namespace TalveTix
                 // If not success then was an error calling the API
                 if (success)
                 {
-                    PRINTER_INFO_2 printerStructure = new PRINTER_INFO_2();
                     // Call succeeded, read the port name
-                    printerStructure = (PRINTER_INFO_2)Marshal.PtrToStructure(intPrinter, typeof(PRINTER_INFO_2));
+                    PRINTER_INFO_2 printerStructure = (PRINTER_INFO_2)Marshal.PtrToStructure(intPrinter, typeof(PRINTER_INFO_2));
                     // pPortName is a pointer into intPrinter, so it must be read before the buffer
                     // is freed below. It is read as Unicode because the wide GetPrinterW filled
                     // the buffer.
@@ -549,7 +548,6 @@ namespace TalveTix
             string IniSection;
             string IniKey;
             StringBuilder szValue_Ap = new StringBuilder(500);
-            bool bIniFile;
             Process AP_USBPRTS = new Process();
             StringBuilder szValue_ModelName = new StringBuilder(500);
             StringBuilder szValue_MDL = new StringBuilder(500);
@@ -626,8 +624,7 @@ namespace TalveTix
 
             // The worker starts only when CustomSelect.ini exists. Otherwise no progress is shown
             // and RunWorkerCompleted never opens the finish dialog.
-            bIniFile = System.IO.File.Exists(sIniFilePath);
-            if (bIniFile)
+            if (System.IO.File.Exists(sIniFilePath))
             {
                 // Argument 1 selects the full install path in DoWork.
                 backgroundWorker_InstallProgress.RunWorkerAsync(1);
